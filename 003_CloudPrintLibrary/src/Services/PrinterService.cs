@@ -143,10 +143,10 @@ public class PrinterService
         var settings = new PrinterSettings();
         settings.PrinterName = printerName;
 
-        var defaultPaperSource = settings.DefaultPageSettings.PaperSource.SourceName;
-
         if (settings.IsValid)
         {
+            var defaultPaperSource = settings.DefaultPageSettings.PaperSource.SourceName;
+
             foreach (System.Drawing.Printing.PaperSource paperSource in settings.PaperSources)
             {
                 paperSources.Add(new PaperSource

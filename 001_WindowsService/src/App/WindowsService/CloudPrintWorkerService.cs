@@ -29,7 +29,7 @@ public sealed class CloudPrintWorkerService
 
         // Blocking on Result keeps the method synchronous; an exception from these calls escapes
         // to the caller.
-        List<Printer> printers = PrinterService.GetPrintersAsync(assignedPrintersOnly: true, logger: logger).Result;
+        List<Printer> printers = PrinterService.GetPrintersAsync(enabledOnly: true, logger: logger).Result;
         var cloudQueues = PrinterCloudQueueAssignmentService.GetPrinterCloudQueueAssignmentsAsync(true).Result;
 
         var configuredCloudQueuesList = new List<PrinterCloudQueueAssignment>();
@@ -80,7 +80,7 @@ public sealed class CloudPrintWorkerService
                     if (printJobConfiguration is not null && printJobConfiguration.Count() > 0)
                     {
                         //First try to use the printer configuration
-                        if (PrinterService.PrintJob(job, printJobConfiguration.ToList(), overrideTarget:true, logger))
+                        if (PrinterService.PrintJob(job, printJobConfiguration.ToList(), removeJobFromCloudQueueAfterPrint:true, logger))
                         {
                             jobsProcessed++;
                             if (logger is not null)
@@ -107,7 +107,7 @@ public sealed class CloudPrintWorkerService
 
                         // A false result, unlike an exception, triggers no fallback and the job is
                         // not counted.
-                        if (PrinterService.PrintJob(job, printers1.ToList(), overrideTarget:true, logger))
+                        if (PrinterService.PrintJob(job, printers1.ToList(), removeJobFromCloudQueueAfterPrint:true, logger))
                         {
                             jobsProcessed++;
                             if (logger is not null)

@@ -40,8 +40,10 @@ if ! (echo > /dev/tcp/127.0.0.1/10001) 2>/dev/null; then
   for _ in $(seq 1 30); do (echo > /dev/tcp/127.0.0.1/10001) 2>/dev/null && break; sleep 1; done
 fi
 
-# The cloud API stand-in, on loopback
+# The cloud API stand-in, on loopback, serving the example customer until tests add theirs
 api_port=${CLOUDPRINT_API_PORT:-5080}
+export CLOUDAPI_DATA=${CLOUDAPI_DATA:-$log/customers.json}
+[ -f "$CLOUDAPI_DATA" ] || cp "$here/CloudApi/customers.json" "$CLOUDAPI_DATA"
 if ! (echo > /dev/tcp/127.0.0.1/$api_port) 2>/dev/null; then
   dotnet build "$here/CloudApi/CloudApi.csproj" -c Release -o "$log/cloudapi" >"$log/cloudapi-build.log"
   nohup dotnet "$log/cloudapi/CloudApi.dll" --urls "http://127.0.0.1:$api_port" >"$log/cloudapi.log" 2>&1 &

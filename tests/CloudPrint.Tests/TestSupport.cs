@@ -1,5 +1,9 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json.Nodes;
+using Azure.Storage.Blobs;
+using Azure.Storage.Queues;
+using CloudPrint.Library.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,9 +20,87 @@ public abstract class TestBase
     public static readonly string DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Velvonix");
     public static readonly string PdfOutput = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
 
+    public const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;QueueEndpoint=http://127.0.0.1:10001/devstoreaccount1;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1/";
+    public static readonly string ApiData = Environment.GetEnvironmentVariable("CLOUDAPI_DATA") ?? "/tmp/cloudprint-stubs/customers.json";
+    public static readonly QueueClient JobQueue = new QueueClient("UseDevelopmentStorage=true", "jobs");
+    public static readonly BlobContainerClient Payload = new BlobContainerClient("UseDevelopmentStorage=true", "payload");
+
+    static TestBase()
+    {
+        Environment.SetEnvironmentVariable("CLOUDPRINT_API_URL", Environment.GetEnvironmentVariable("CLOUDPRINT_API_URL") ?? "http://127.0.0.1:5080/v1");
+    }
+
     protected TestBase()
     {
         if (Directory.Exists(DataRoot)) Directory.Delete(DataRoot, true);
+    }
+
+    /// <summary>
+    /// Writes a customer with one environment into the cloud API stand-in's data, replacing one of
+    /// the same id.
+    /// </summary>
+    public static void SetCustomer(string customerId, string accessToken, string environmentId, params (Guid Id, string Name)[] queues)
+    {
+        var data = File.Exists(ApiData) ? JsonNode.Parse(File.ReadAllText(ApiData))!.AsObject() : new JsonObject { ["customers"] = new JsonArray() };
+        var customers = data["customers"]!.AsArray();
+        foreach (var old in customers.Where(c => (string?)c!["customerId"] == customerId).ToList()) customers.Remove(old);
+        customers.Add(new JsonObject
+        {
+            ["customerId"] = customerId,
+            ["accessToken"] = accessToken,
+            ["environments"] = new JsonArray(new JsonObject
+            {
+                ["environmentId"] = environmentId,
+                ["storageAccountName"] = "devstoreaccount1",
+                ["storageAccountKey"] = AzuriteKey,
+                ["queues"] = new JsonArray(queues.Select(q => (JsonNode)new JsonObject { ["queueId"] = q.Id.ToString(), ["displayName"] = q.Name }).ToArray()),
+            }),
+        });
+        Directory.CreateDirectory(Path.GetDirectoryName(ApiData)!);
+        File.WriteAllText(ApiData, data.ToJsonString());
+    }
+
+    public static string Token(string accessToken, string customerId, string environmentId, string version = "v1")
+    {
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(version + ";" + accessToken + ";" + customerId + ";" + environmentId));
+    }
+
+    /// <summary>
+    /// Saves the connection token of a customer served with these queues and signs in, as the
+    /// client does.
+    /// </summary>
+    public static async Task SignedIn(params (Guid Id, string Name)[] queues)
+    {
+        SetCustomer("test-customer", "test-access", "test-env", queues);
+        Assert.True(await CloudPrintConfigurationService.SaveConnectionToken(Token("test-access", "Test-Customer", "Test-Env")));
+        // SaveConnectionToken starts a sign-in that it does not await: it is let finish first.
+        for (int i = 0; i < 50 && !CloudPrintConfigurationService.GetCloudPrintConfiguration().IsSignedIn; i++) await Task.Delay(100);
+        Assert.True(await CloudPrintConfigurationService.SignIn());
+    }
+
+    /// <summary>
+    /// An empty job queue and payload container in Azurite.
+    /// </summary>
+    public static void EmptyStorage()
+    {
+        JobQueue.CreateIfNotExists();
+        JobQueue.ClearMessages();
+        Payload.CreateIfNotExists();
+        foreach (var blob in Payload.GetBlobs()) Payload.DeleteBlob(blob.Name);
+    }
+
+    /// <summary>
+    /// Sends a job message (base64 of the XML) for the queue id and uploads its document.
+    /// </summary>
+    public static string SendJob(Guid queueId, string documentName, byte[] document, string version = "2")
+    {
+        Payload.UploadBlob(documentName, new BinaryData(document));
+        return SendMessage($"<Job Version=\"{version}\"><QueueId>{queueId}</QueueId><DocumentName>{documentName}</DocumentName></Job>");
+    }
+
+    public static string SendMessage(string text)
+    {
+        return JobQueue.SendMessage(Convert.ToBase64String(Encoding.UTF8.GetBytes(text))).Value.MessageId;
     }
 
     /// <summary>

@@ -166,7 +166,7 @@ namespace CloudPrint.Library.Models
         public bool IsSignedIn { get; set; }
 
         [Ignore]
-        public string ApiUrl { get { return "https://api.printqueue.example/v1"; } }
+        public string ApiUrl { get { return Environment.GetEnvironmentVariable("CLOUDPRINT_API_URL") ?? "https://api.printqueue.example/v1"; } }
 
         /// <summary>
         /// Derived, not stored. Returns an empty string unless both the account name and key

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using System.Text.Json.Serialization;
 
 namespace CloudPrint.Library.ResponseModels;
 
@@ -11,6 +12,7 @@ namespace CloudPrint.Library.ResponseModels;
 internal class GetQueues
 {
     [DataMember(Name = "value", EmitDefaultValue = false)]
+    [JsonPropertyName("value")]
     public List<GetQueue> Queues { get; set; }
 }
 

@@ -15,5 +15,6 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        NavigationFrame.Content = new Navigation();
     }
 }

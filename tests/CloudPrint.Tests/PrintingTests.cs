@@ -52,7 +52,7 @@ public class PrintingTests : TestBase
     }
 
     [Fact]
-    public void PrintJob_DownloadsTheDocumentFromItsSourceUrl()
+    public async Task PrintJob_DownloadsTheDocumentFromItsSourceUrl()
     {
         using var listener = new HttpListener();
         int port = 18000 + Random.Shared.Next(1000);
@@ -69,7 +69,7 @@ public class PrintingTests : TestBase
         var before = PrintedFiles();
         var job = new Job { SourceUrl = $"http://127.0.0.1:{port}/document.pdf" };
         Assert.True(PrinterService.PrintJob(job, new Printer { Name = PdfPrinter }));
-        serve.GetAwaiter().GetResult();
+        await serve;
         Assert.Equal(document, job.Document);
         Assert.Equal(2, WaitForPrintedPages(before).Count);
     }

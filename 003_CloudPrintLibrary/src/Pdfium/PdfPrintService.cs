@@ -90,7 +90,7 @@ namespace CloudPrint.Pdfium
                 int pageCount = PdfiumNative.FPDF_GetPageCount(document);
                 int pageIndex = 0;
 
-                using var printDocument = new PrintDocument { PrinterSettings = settings, DefaultPageSettings = pageSettings, DocumentName = "Cloud Print" };
+                using var printDocument = new PrintDocument { PrinterSettings = settings, DefaultPageSettings = pageSettings };
                 printDocument.BeginPrint += (s, e) => pageIndex = 0;
                 printDocument.PrintPage += (s, e) =>
                 {
@@ -115,12 +115,14 @@ namespace CloudPrint.Pdfium
         }
 
         /// <summary>
-        /// The page area in hundredths of an inch; where the bounds stay portrait in landscape,
-        /// they are swapped.
+        /// The printable area in hundredths of an inch, from the graphics' origin at its corner. Where
+        /// the printer reports none (libgdiplus), the page bounds are used; where they stay portrait
+        /// in landscape, they are swapped.
         /// </summary>
         private static Rectangle PrintArea(PrintPageEventArgs e, bool landscape)
         {
-            var area = e.PageBounds;
+            var printable = e.PageSettings.PrintableArea;
+            var area = printable.IsEmpty ? e.PageBounds : new Rectangle(0, 0, (int)printable.Width, (int)printable.Height);
             if (landscape && area.Width < area.Height)
             {
                 area = new Rectangle(area.Y, area.X, area.Height, area.Width);

@@ -14,9 +14,9 @@ if ! command -v cupsd >/dev/null || ! [ -e /usr/lib/cups/backend/cups-pdf ] || !
 fi
 
 # CUPS, started by hand (no systemd here)
-if ! pgrep -x cupsd >/dev/null; then
-  /usr/sbin/cupsd
-  for _ in $(seq 1 30); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 1; done
+if ! lpstat -r 2>/dev/null | grep -qx "scheduler is running"; then
+  pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
+  for _ in $(seq 1 30); do lpstat -r 2>/dev/null | grep -qx "scheduler is running" && break; sleep 1; done
 fi
 # (its PPD gets cupsManualCopies, so that CUPS makes the copies that cups-pdf would drop)
 if ! grep -q cupsManualCopies /etc/cups/ppd/PDF.ppd 2>/dev/null; then

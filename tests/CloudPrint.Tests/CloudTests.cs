@@ -16,6 +16,7 @@ public class CloudTests : TestBase
         SetCustomer("test-customer", "secret-access", "test-env");
         string token = Token("secret-access", "Test-Customer", "TEST-ENV");
         Assert.True(await CloudPrintConfigurationService.SaveConnectionToken(token));
+        await WaitForSignIn();
 
         var configuration = CloudPrintConfigurationService.GetCloudPrintConfiguration();
         Assert.True(configuration.ConnectionTokenIsValid);
@@ -23,8 +24,8 @@ public class CloudTests : TestBase
         Assert.Equal("test-env", configuration.EnvironmentId);
         Assert.Equal(token, configuration.ConnectionToken);
         Assert.Equal("secret-access", configuration.CustomerAccessToken);
-        Assert.True(await CloudPrintConfigurationService.SignIn());
-        Assert.Equal("devstoreaccount1", CloudPrintConfigurationService.GetCloudPrintConfiguration().StorageAccountName);
+        Assert.True(configuration.IsSignedIn);
+        Assert.Equal("devstoreaccount1", configuration.StorageAccountName);
 
         string stored = StoredConfiguration;
         Assert.DoesNotContain(token, stored);

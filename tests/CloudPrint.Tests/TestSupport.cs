@@ -73,9 +73,17 @@ public abstract class TestBase
     {
         SetCustomer("test-customer", "test-access", "test-env", queues);
         Assert.True(await CloudPrintConfigurationService.SaveConnectionToken(Token("test-access", "Test-Customer", "Test-Env")));
-        // SaveConnectionToken starts a sign-in that it does not await: it is let finish first.
-        for (int i = 0; i < 50 && !CloudPrintConfigurationService.GetCloudPrintConfiguration().IsSignedIn; i++) await Task.Delay(100);
+        await WaitForSignIn();
         Assert.True(await CloudPrintConfigurationService.SignIn());
+    }
+
+    /// <summary>
+    /// SaveConnectionToken starts a sign-in that it does not await: it is let finish, since the
+    /// configuration file may be read while it is written.
+    /// </summary>
+    public static async Task WaitForSignIn()
+    {
+        for (int i = 0; i < 50 && CloudPrintConfigurationService.GetCloudPrintConfiguration()?.IsSignedIn != true; i++) await Task.Delay(100);
     }
 
     /// <summary>

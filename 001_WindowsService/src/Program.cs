@@ -89,9 +89,8 @@ if (args != null && args.Length == 1)
 
             //Check if there are other configuration folders in C:\ProgramData\Velvonix\* and if not delete the base folder
             dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.Combine("Velvonix"));
-            // Only files are checked, so the base folder is removed only if it has no files and no
-            // subfolders; a non-recursive Delete throws when subfolders remain.
-            if (Directory.Exists(dir) && !Directory.EnumerateFiles(dir).Any())
+            // Files and folders are checked, so the base folder is removed only when it is empty.
+            if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
             {
                 Directory.Delete(dir);
             }

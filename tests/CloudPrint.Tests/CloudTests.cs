@@ -105,6 +105,18 @@ public class CloudTests : TestBase
     }
 
     [Fact]
+    public async Task GetNextJobs_WithoutATimeout_KeepsTheJobHiddenWhileItPrints()
+    {
+        await SignedIn();
+        EmptyStorage();
+        SendJob(QueueA, "a.pdf", MakePdf(1));
+
+        Assert.Single(CloudQueueService.GetNextJobs(new List<Guid> { QueueA }, visibilityTimeout: null));
+        Thread.Sleep(2000);
+        Assert.Empty(JobQueue.PeekMessages(32).Value);
+    }
+
+    [Fact]
     public async Task GetNextJobs_ReceivesNothingWhenThePeekFindsNoJobForTheQueues()
     {
         await SignedIn();

@@ -37,6 +37,8 @@ public class PrintingTests : TestBase
     {
         Assert.False(PrinterService.PrintPdf(new MemoryStream(MakePdf(1)), new PrintJobConfiguration(new PrinterCloudQueueAssignment { PrinterName = "NoSuchPrinter" })));
         Assert.False(PrinterService.PrintPdf(new MemoryStream(new byte[] { 1, 2, 3 }), Configuration()));
+        // A job with no document and nowhere to download it from.
+        Assert.False(PrinterService.PrintJob(new Job(), new Printer { Name = PdfPrinter }));
     }
 
     [Fact]
@@ -49,6 +51,31 @@ public class PrintingTests : TestBase
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (PrintedFiles().Except(before).Count() < 2 && DateTime.UtcNow < deadline) Thread.Sleep(500);
         Assert.Equal(2, PrintedFiles().Except(before).Count());
+
+        // A print that fails while reading the document leaves it whole for the next printer.
+        before = PrintedFiles();
+        Assert.False(PrinterService.PrintPdf(new FailingOnceStream(MakePdf(3)), printers));
+        Assert.Equal(3, WaitForPrintedPages(before).Count);
+    }
+
+    /// <summary>
+    /// A document whose first read past its start fails once, as a broken connection would.
+    /// </summary>
+    private class FailingOnceStream : MemoryStream
+    {
+        private bool _failed;
+
+        public FailingOnceStream(byte[] buffer) : base(buffer) { }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (!_failed && Position > 0)
+            {
+                _failed = true;
+                throw new IOException("The connection was lost.");
+            }
+            return base.Read(buffer, offset, count);
+        }
     }
 
     [Fact]

@@ -59,6 +59,11 @@ public class StoreTests : TestBase
         database.Upsert(new Printer { Id = printer.Id, Name = "third" });
         Assert.Equal("third", database.Get<Printer>(printer.Id)!.Name);
 
+        // A record that cannot be written fails its save, and the stored file stays as it was.
+        Assert.ThrowsAny<Exception>(() => database.Update(new Unwritable { Id = printer.Id }));
+        Assert.ThrowsAny<Exception>(() => database.Upsert(new Unwritable { Id = printer.Id }));
+        Assert.Equal("third", database.Get<Printer>(printer.Id)!.Name);
+
         // A marker whose data file is gone is dropped from the listing and from disk.
         var gone = new Printer { Name = "gone" };
         database.Insert(gone);
@@ -71,5 +76,16 @@ public class StoreTests : TestBase
         string stored = File.ReadAllText(Directory.GetFiles(database.DatabaseLocation, "*.json").Single(f => File.ReadAllText(f).Contains("\"P\"")));
         Assert.Contains("CustomPaperSizeWidth", stored);
         Assert.DoesNotContain("Millimeters", stored);
+    }
+
+    /// <summary>
+    /// A record that JSON cannot hold: NaN is no JSON number.
+    /// </summary>
+    private class Unwritable : IData
+    {
+        public Guid Id { get; set; }
+        public double Value { get; set; } = double.NaN;
+        public DateTime Created { get; set; }
+        public DateTime Modified { get; set; }
     }
 }

@@ -47,7 +47,7 @@ namespace CloudPrint.Library.Database
                 }
                 catch (Exception)
                 {
-                    return;
+                    throw;
                 }
             }
             CreateFileLinkIfNotExists();
@@ -70,8 +70,8 @@ namespace CloudPrint.Library.Database
             }
             catch (Exception)
             {
-                // Returns null on failure, and WriteAllText then writes an empty file.
-                return null;
+                // Rethrown, so a record that cannot be serialized leaves its file as it was.
+                throw;
             }
         }
         // Delete
@@ -188,7 +188,7 @@ namespace CloudPrint.Library.Database
                 }
                 catch (Exception)
                 {
-                    return;
+                    throw;
                 }
             }
             CreateFileLinkIfNotExists();
@@ -206,7 +206,7 @@ namespace CloudPrint.Library.Database
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
             CreateFileLinkIfNotExists();
         }

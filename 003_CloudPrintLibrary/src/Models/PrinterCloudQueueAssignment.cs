@@ -99,7 +99,7 @@ namespace CloudPrint.Library.Models
         {
             get 
             {
-                if (_enabled == true && PrinterName != "" && CloudQueueId != Guid.Empty)
+                if (_enabled == true && !string.IsNullOrEmpty(PrinterName) && CloudQueueId != Guid.Empty)
                 {
                     return true;
                 }

@@ -147,7 +147,7 @@ namespace CloudPrint.Library.Services
                 {
                     try
                     {
-                        HttpClient httpClient = new HttpClient();
+                        using HttpClient httpClient = new HttpClient();
                         httpClient.DefaultRequestHeaders.Add("Customer-Token", configuration.CustomerAccessToken);
 
                         // The URL is ApiUrl + "/accounts/{customer}/{environment}/{client}";

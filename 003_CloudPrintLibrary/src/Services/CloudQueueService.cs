@@ -81,7 +81,7 @@ namespace CloudPrint.Library.Services
                     {
                         if (configuration.CustomerAccessToken != null && configuration.CustomerAccessToken != "")
                         {
-                            HttpClient httpClient = new HttpClient();
+                            using HttpClient httpClient = new HttpClient();
                             httpClient.DefaultRequestHeaders.Add("Customer-Token", configuration.CustomerAccessToken);
 
                             var getResult = await httpClient.GetFromJsonAsync<GetQueues>(configuration.ApiUrl + "/queues/" + configuration.CustomerId + "/" + configuration.EnvironmentId);
@@ -98,8 +98,8 @@ namespace CloudPrint.Library.Services
                     }
                     catch (Exception ex)
                     {
-                        // On failure the remote list is emptied, so every known queue gets
-                        // disabled in the loop below, not just left unchanged.
+                        // On failure the known queues stand for the remote list, so none of
+                        // them is disabled in the loop below.
                         if (ex.Message.Contains("AuthenticationFailed"))
                         {
                             // Sign-in is started without awaiting, so this call still returns the
@@ -107,20 +107,21 @@ namespace CloudPrint.Library.Services
                             CloudPrintConfigurationService.SignIn(logger);
                         }
 
-                        queues = new List<CloudQueue>();
+                        queues = knownQueues.ToList();
                     }
 
                     foreach (var queue in queues)
                     {
                         if (!knownQueues.Any(q => q.Id == queue.Id))
                         {
-                            // Only newly seen queues get Created; updated queues are saved from a
-                            // fresh object whose Created is left at its default.
+                            // Only newly seen queues get Created; updated queues keep the stored
+                            // one.
                             queue.Created = DateTime.Now;
                             _database.Insert(queue);
                         }
                         else
                         {
+                            queue.Created = knownQueues.First(q => q.Id == queue.Id).Created;
                             _database.Update(queue);
                         }
                     }
@@ -316,6 +317,10 @@ namespace CloudPrint.Library.Services
                     storageMessageQueueName = _defaultStorageMessageQueueName;
                 }
 
+                // Without a timeout, a matched job is renewed below for 30 seconds, so that it
+                // stays hidden while it prints.
+                var jobVisibilityTimeout = visibilityTimeout ?? TimeSpan.FromSeconds(30);
+
                 // Timeouts under one second, and null, become one second, so unmatched messages
                 // reappear to others almost at once.
                 if (visibilityTimeout == null || visibilityTimeout < TimeSpan.FromSeconds(1))
@@ -434,7 +439,7 @@ namespace CloudPrint.Library.Services
                                     // The visibility is renewed and the new pop receipt kept,
                                     // since deleting later requires the latest receipt; the old
                                     // one no longer works.
-                                    result = queueClient.UpdateMessage(messageId: message.MessageId, popReceipt: message.PopReceipt, visibilityTimeout: visibilityTimeout.Value);
+                                    result = queueClient.UpdateMessage(messageId: message.MessageId, popReceipt: message.PopReceipt, visibilityTimeout: jobVisibilityTimeout);
                                 }
                                 catch (Exception ex)
                                 {

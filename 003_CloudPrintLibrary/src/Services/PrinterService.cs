@@ -436,9 +436,6 @@ public class PrinterService
             try
             {
                 _printer._pdfPrintService.Print(pdfStream, printer.Name, 1, true, false, false, false, true, null, null, null, null, null);
-                // The rewind sits inside the try, so after a throwing print the stream is not
-                // reset before the next printer.
-                pdfStream.Seek(0, SeekOrigin.Begin);
             }
             catch (Exception ex)
             {
@@ -447,6 +444,12 @@ public class PrinterService
                     logger.LogError("Error printing document on printer \"" + printer.Name + "\". " + ex.Message);
                 }
                 success = false;
+            }
+            finally
+            {
+                // The rewind comes after every print, a throwing one too, so the next printer
+                // reads the stream from byte 0.
+                pdfStream.Seek(0, SeekOrigin.Begin);
             }
         }
 
@@ -482,9 +485,9 @@ public class PrinterService
     {
         job = FetchDocument(job, logger);
 
-        // A failed or skipped download leaves Document null or empty. MemoryStream throws on a
-        // null array, and that escapes this method instead of returning false.
-        var success = PrintPdf(new MemoryStream(job.Document), printer, logger);
+        // A failed or skipped download leaves Document null or empty; either is printed as an
+        // empty document, which fails and returns false.
+        var success = PrintPdf(new MemoryStream(job.Document ?? Array.Empty<byte>()), printer, logger);
 
         if (success && removeJobFromCloudQueueAfterPrint)
         {
@@ -498,7 +501,7 @@ public class PrinterService
     {
         job = FetchDocument(job, logger);
 
-        var success = PrintPdf(new MemoryStream(job.Document), printers, logger);
+        var success = PrintPdf(new MemoryStream(job.Document ?? Array.Empty<byte>()), printers, logger);
 
         if (success && removeJobFromCloudQueueAfterPrint)
         {
@@ -512,7 +515,7 @@ public class PrinterService
     {
         job = FetchDocument(job, logger);
 
-        var success = PrintPdf(new MemoryStream(job.Document), printJobConfiguration, logger);
+        var success = PrintPdf(new MemoryStream(job.Document ?? Array.Empty<byte>()), printJobConfiguration, logger);
 
         if (success && removeJobFromCloudQueueAfterPrint)
         {
@@ -526,7 +529,7 @@ public class PrinterService
     {
         job = FetchDocument(job, logger);
 
-        var success = PrintPdf(new MemoryStream(job.Document), printJobConfigurations, logger);
+        var success = PrintPdf(new MemoryStream(job.Document ?? Array.Empty<byte>()), printJobConfigurations, logger);
 
         if (success && removeJobFromCloudQueueAfterPrint)
         {
@@ -565,7 +568,7 @@ public class PrinterService
             {
                 try
                 {
-                    var httpClient = new HttpClient();
+                    using var httpClient = new HttpClient();
                     // This blocks on the async download because the callers are synchronous.
                     job.Document = httpClient.GetByteArrayAsync(job.SourceUrl).Result;
                 }

@@ -21,8 +21,9 @@ public sealed class CloudPrintWorkerService
     {
         int jobsProcessed = 0;
 
-        // Visibility timeout is clamped to at least one second; null also becomes one second.
-        if (messageVisiblityTimeout is null || messageVisiblityTimeout < TimeSpan.FromSeconds(1))
+        // Visibility timeout is clamped to at least one second; null is passed on, so that
+        // GetNextJobs keeps each job hidden for its own default while it prints.
+        if (messageVisiblityTimeout < TimeSpan.FromSeconds(1))
         {
             messageVisiblityTimeout = TimeSpan.FromSeconds(1);
         }
@@ -63,7 +64,7 @@ public sealed class CloudPrintWorkerService
 
         if (configuredCloudQueuesList.Count > 0)
         {
-            var jobs = CloudQueueService.GetNextJobs(configuredCloudQueueIdsList, (TimeSpan) messageVisiblityTimeout, logger);
+            var jobs = CloudQueueService.GetNextJobs(configuredCloudQueueIdsList, null, messageVisiblityTimeout, logger);
             
             // No jobs means zero processed, returned early.
             if (jobs is null || jobs.Count == 0)

@@ -137,6 +137,14 @@ public partial class PrinterQueueAssignment
 
         backgroundWorker.RunWorkerCompleted += (s, e) =>
         {
+            // A failed load is shown, and the page is freed so that it can load or save again.
+            if (e.Error is not null)
+            {
+                MessageBox.Show("Error loading the configuration. " + e.Error.Message, "Error Loading", MessageBoxButton.OK, MessageBoxImage.Error);
+                LoadingIndicator.Children.Clear();
+                isLoading = false;
+                return;
+            }
             (assignments, _cloudQueues, _printers, _paperSources, _paperSizes, _printerResolutions) = ((List<PrinterCloudQueueAssignment>, List<CloudQueue>, List<Printer>, List<PaperSource>, List<PaperSize>, List<PrinterResolution>))e.Result;
             List<PrinterCloudQueueAssignmentView> printerCloudQueueAssignmentViews = new List<PrinterCloudQueueAssignmentView>();
             // With no saved assignments the grid gets one empty row so the user has a row to fill
@@ -188,7 +196,11 @@ public partial class PrinterQueueAssignment
 
         worker.RunWorkerCompleted += (s, e) =>
         {
-            List<CloudQueue>? remoteCloudQueues = (List<CloudQueue>?)e.Result;
+            if (e.Error is not null)
+            {
+                MessageBox.Show("Error loading the cloud queues. " + e.Error.Message, "Error Loading", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            List<CloudQueue>? remoteCloudQueues = e.Error is null ? (List<CloudQueue>?)e.Result : null;
             if (remoteCloudQueues is not null)
             {
                 bool newQueues = false;
@@ -297,7 +309,14 @@ public partial class PrinterQueueAssignment
 
         // The grid is reloaded with forceReload and without remote fetch, so it shows the saved
         // local state.
-        PrinterCloudQueueAssignmentService.SavePrinterCloudQueueAssignments(assignmentsToSave, true);
+        try
+        {
+            PrinterCloudQueueAssignmentService.SavePrinterCloudQueueAssignments(assignmentsToSave, true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Error saving the configuration. " + ex.Message, "Error Saving", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         reloadPrinterCloudQueueAssignmentGrid(true, false);
     }
 

@@ -199,9 +199,12 @@ public partial class Configuration : Page
     /// </summary>
     private System.ServiceProcess.ServiceController? getService()
     {
-        var myService = (from service in System.ServiceProcess.ServiceController.GetServices()
+        var services = System.ServiceProcess.ServiceController.GetServices();
+        var myService = (from service in services
                          where service.ServiceName == "Velvonix Cloud Print Service"
                          select service).FirstOrDefault();
+        // The other controllers are released here; the caller releases the one returned.
+        foreach (var service in services.Where(s => s != myService)) service.Dispose();
 
         return myService;
     }
@@ -216,7 +219,7 @@ public partial class Configuration : Page
         bool serviceIsRunning = false;
         // Any error while querying the service counts as not installed and not running.
         try {
-            var service = this.getService();
+            using var service = this.getService();
             if (service != null) {
                 serviceIsInstalled = true;
                 if (service.Status == System.ServiceProcess.ServiceControllerStatus.Running) {
@@ -271,7 +274,7 @@ public partial class Configuration : Page
     {
         try {
 
-            var service = this.getService();
+            using var service = this.getService();
             if (service != null) {
                 if (service.Status != System.ServiceProcess.ServiceControllerStatus.Running) {
                     try {
@@ -329,7 +332,7 @@ public partial class Configuration : Page
     {
         try {
 
-            var service = this.getService();
+            using var service = this.getService();
             if (service != null)
             {
                 // Stop is sent in any state other than Stopped, including StartPending and
@@ -387,9 +390,9 @@ public partial class Configuration : Page
             using (System.Diagnostics.Process exeProcess = System.Diagnostics.Process.Start(startInfo))
             {
                 exeProcess.WaitForExit();
+                // A nonzero exit code means the install failed.
+                return exeProcess.ExitCode == 0;
             }
-            // Returns true whenever the process started and exited; its exit code is not checked.
-            return true;
         } catch {
             return false;
         }

@@ -613,10 +613,16 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
 
     private async Task SetPrinterSettingsAsync()
     {
-        // Three sequential requests, each replacing one list and raising its change notice.
-        AvailablePaperSources = await PrinterService.GetPaperSourcesAsync(_selectedPrinter.Name);
-        AvailablePaperSizes = await PrinterService.GetPaperSizesAsync(_selectedPrinter.Name);
-        AvailablePrinterResolutions = await PrinterService.GetPrinterResolutionsAsync(_selectedPrinter.Name);
+        // Three sequential requests; the lists are replaced only while their printer is still the
+        // selected one, so a slower load for an earlier choice neither overwrites nor mixes them.
+        var printer = _selectedPrinter;
+        var paperSources = await PrinterService.GetPaperSourcesAsync(printer.Name);
+        var paperSizes = await PrinterService.GetPaperSizesAsync(printer.Name);
+        var printerResolutions = await PrinterService.GetPrinterResolutionsAsync(printer.Name);
+        if (printer != _selectedPrinter) return;
+        AvailablePaperSources = paperSources;
+        AvailablePaperSizes = paperSizes;
+        AvailablePrinterResolutions = printerResolutions;
     }
 
 

@@ -41,14 +41,7 @@ namespace CloudPrint.Library.Database
             SetFile(obj);
             if (File.Exists(CurrentFile))
             {
-                try
-                {
-                    File.WriteAllText(CurrentFile, Serialize(obj));
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                File.WriteAllText(CurrentFile, Serialize(obj));
             }
             CreateFileLinkIfNotExists();
         }
@@ -64,15 +57,8 @@ namespace CloudPrint.Library.Database
                 if (property.GetCustomAttribute<Ignore>() != null) continue;
                 jsonConvert.Add(property.Name, property.GetValue(obj));
             }
-            try
-            {
-                return JsonSerializer.Serialize(jsonConvert);
-            }
-            catch (Exception)
-            {
-                // Rethrown, so a record that cannot be serialized leaves its file as it was.
-                throw;
-            }
+            // Not caught, so a record that cannot be serialized leaves its file as it was.
+            return JsonSerializer.Serialize(jsonConvert);
         }
         // Delete
         public void Delete(IData obj)
@@ -182,14 +168,7 @@ namespace CloudPrint.Library.Database
             SetFile(obj);
             if (!File.Exists(CurrentFile))
             {
-                try
-                {
-                    File.WriteAllText(CurrentFile, Serialize(obj));
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                File.WriteAllText(CurrentFile, Serialize(obj));
             }
             CreateFileLinkIfNotExists();
         }
@@ -200,14 +179,7 @@ namespace CloudPrint.Library.Database
             SetNewId(obj);
             SetModifiedCreated(obj);
             SetFile(obj);
-            try
-            {
-                File.WriteAllText(CurrentFile, Serialize(obj));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            File.WriteAllText(CurrentFile, Serialize(obj));
             CreateFileLinkIfNotExists();
         }
         // Serialize
@@ -264,7 +236,7 @@ namespace CloudPrint.Library.Database
             CurrentFile = Path.Combine(DatabaseLocation, obj.Id.ToString() + ".json");
             if (obj.Type != null)
             {
-                CurrentFileLinkPath = Path.Combine(DatabaseLocation, obj.Type!);
+                CurrentFileLinkPath = Path.Combine(DatabaseLocation, obj.Type);
                 CurrentFileLink = Path.Combine(DatabaseLocation, obj.Type, obj.Id.ToString() + ".json");
             }
             else

@@ -47,11 +47,11 @@ namespace CloudPrint.Library.Models
         {
             get
             {
-                return (int)Math.Round((decimal)(_heightHundretthInch * 0.254), 0);
+                return (int)Math.Round((decimal)(_heightHundrethInch * 0.254), 0);
             }
             set
             {
-                _heightHundretthInch = (int)(value / 0.254);
+                _heightHundrethInch = (int)(value / 0.254);
             }
         }
 
@@ -59,15 +59,15 @@ namespace CloudPrint.Library.Models
         {
             get
             {
-                return _heightHundretthInch;
+                return _heightHundrethInch;
             }
             set
             {
-                _heightHundretthInch = value;
+                _heightHundrethInch = value;
             }
         }
         
-        private int _heightHundretthInch { get; set; }
+        private int _heightHundrethInch { get; set; }
         public bool Default { get; set; }
     }
 }

@@ -26,7 +26,7 @@ namespace CloudPrint.Library.Models
             get 
             {
                 if (CustomPaperSizeWidth == null) return null;
-                return (int)Math.Round((decimal)(CustomPaperSizeWidth * 0.254)!.Value, 0);
+                return (int)Math.Round((decimal)(CustomPaperSizeWidth * 0.254).Value, 0);
             }
             set 
             {
@@ -35,7 +35,7 @@ namespace CloudPrint.Library.Models
                     CustomPaperSizeWidth = null;
                     return;
                 }
-                CustomPaperSizeWidth = (int)Math.Round((decimal)(value / 0.254)!.Value, 0);
+                CustomPaperSizeWidth = (int)Math.Round((decimal)(value / 0.254).Value, 0);
             } 
         }
         public int? CustomPaperSizeWidth { get; set; }
@@ -45,7 +45,7 @@ namespace CloudPrint.Library.Models
             get
             {
                 if (CustomPaperSizeHeight == null) return null;
-                return (int)Math.Round((decimal)(CustomPaperSizeHeight * 0.254)!.Value, 0);
+                return (int)Math.Round((decimal)(CustomPaperSizeHeight * 0.254).Value, 0);
             }
             set
             {
@@ -54,7 +54,7 @@ namespace CloudPrint.Library.Models
                     CustomPaperSizeHeight = null;
                     return;
                 }
-                CustomPaperSizeHeight = (int)Math.Round((decimal)(value / 0.254)!.Value, 0);
+                CustomPaperSizeHeight = (int)Math.Round((decimal)(value / 0.254).Value, 0);
             }
         }
         public int? CustomPaperSizeHeight { get; set; }

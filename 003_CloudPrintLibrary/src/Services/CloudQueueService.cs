@@ -46,7 +46,7 @@ namespace CloudPrint.Library.Services
 
         private static BlobServiceClient? GetBlobServiceClient(CloudPrintConfiguration? configuration = null)
         {
-            BlobServiceClient? lastClient = null;
+            BlobServiceClient? serviceClient = null;
             if (configuration == null)
             {
                 configuration = CloudPrintConfigurationService.GetCloudPrintConfiguration();
@@ -55,11 +55,10 @@ namespace CloudPrint.Library.Services
             // callers catch that.
             if (configuration.ConnectionString != null)
             {
-                var client = new BlobServiceClient(configuration.ConnectionString);
-                lastClient = client;
+                serviceClient = new BlobServiceClient(configuration.ConnectionString);
             }
            
-            return lastClient;
+            return serviceClient;
         }
         /// <summary>
         /// Get the locally stored cloud queues, optionally refreshing them from the remote service first.
@@ -260,7 +259,7 @@ namespace CloudPrint.Library.Services
 
                                         // A missing or malformed QueueId makes Guid.Parse throw,
                                         // so the message is logged and not counted.
-                                        if (queueMsgVersionAttribute != null && queueMsgVersionAttribute.Value == "2" && queueIdElement != null)
+                                        if (queueMsgVersionAttribute != null && queueMsgVersionAttribute.Value == _messageVersion && queueIdElement != null)
                                         {
                                             queueId = Guid.Parse(queueIdElement.Value);
                                             messageVersion = queueMsgVersionAttribute.Value;
@@ -275,7 +274,7 @@ namespace CloudPrint.Library.Services
                                     }
                                 }
 
-                                if (messageVersion == _messageVersion && queueId != null && fetchQueueIds.Contains(queueId!.Value))
+                                if (messageVersion == _messageVersion && queueId != null && fetchQueueIds.Contains(queueId.Value))
                                 {
                                     return true;
                                 }
@@ -407,7 +406,7 @@ namespace CloudPrint.Library.Services
                                     var documentNameElement = xml.Element("DocumentName");
                                     var queueIdElement = xml.Element("QueueId");
 
-                                    if (queueMsgVersionAttribute != null && queueMsgVersionAttribute.Value == "2" && documentNameElement != null && queueIdElement != null)
+                                    if (queueMsgVersionAttribute != null && queueMsgVersionAttribute.Value == _messageVersion && documentNameElement != null && queueIdElement != null)
                                     {
                                         queueId = Guid.Parse(queueIdElement.Value);
                                         messageVersion = queueMsgVersionAttribute.Value;
@@ -591,12 +590,12 @@ namespace CloudPrint.Library.Services
             {
                 try
                 {
-                    var serviceClient2 = GetBlobServiceClient();
+                    var blobServiceClient = GetBlobServiceClient();
 
-                    var containerUri = new Uri(serviceClient2!.Uri.OriginalString + "payload/" + job.DocumentName);
+                    var containerUri = new Uri(blobServiceClient!.Uri.OriginalString + "payload/" + job.DocumentName);
                     var uriBuilder = new BlobUriBuilder(containerUri);
 
-                    var containerClient = serviceClient2.GetBlobContainerClient(uriBuilder.BlobContainerName);
+                    var containerClient = blobServiceClient.GetBlobContainerClient(uriBuilder.BlobContainerName);
                     var blobClient = containerClient.GetBlobClient(uriBuilder.BlobName);
 
                     // DeleteIfExists keeps repeated removal of the same job from throwing when the

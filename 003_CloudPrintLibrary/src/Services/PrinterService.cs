@@ -98,14 +98,14 @@ public class PrinterService
 
         // A second connection is opened because the sync connection only lives inside the if
         // block.
-        using var _databaseService2 = new DatabaseService();
+        using var storedPrintersDatabaseService = new DatabaseService();
         if (enabledOnly)
         {
-            return _databaseService2.GetAll<Printer>().Where(p => p.Enabled).OrderBy(p => p.Name).ToList();
+            return storedPrintersDatabaseService.GetAll<Printer>().Where(p => p.Enabled).OrderBy(p => p.Name).ToList();
         }
         else
         {
-            return _databaseService2.GetAll<Printer>().OrderBy(p => p.Name).ToList();
+            return storedPrintersDatabaseService.GetAll<Printer>().OrderBy(p => p.Name).ToList();
         }
     }
 
@@ -115,21 +115,19 @@ public class PrinterService
     /// </summary>
     public static List<Printer> GetInstalledPrinters()
     {
-        var _printers = new List<Printer>();
+        var printers = new List<Printer>();
         for (int i = 0; i < PrinterSettings.InstalledPrinters.Count; i++)
         {
             var printerName = PrinterSettings.InstalledPrinters[i];
-            var settings = new PrinterSettings();
-            settings.PrinterName = printerName;
             var printer = new Printer
             {
                 Name = printerName,
                 Enabled = true
             };
-            _printers.Add(printer);
+            printers.Add(printer);
         }
 
-        return _printers;
+        return printers;
     }
 
     /// <summary>
@@ -242,21 +240,21 @@ public class PrinterService
 
     public static async Task<List<PaperSize>> GetPaperSizesAsync(List<Printer> printers)
     {
-        var paperSourceTasks = new List<Task<List<PaperSize>>>();
+        var paperSizeTasks = new List<Task<List<PaperSize>>>();
         foreach (var printer in printers)
         {
-            paperSourceTasks.Add(GetPaperSizesAsync(printer.Name));
+            paperSizeTasks.Add(GetPaperSizesAsync(printer.Name));
         }
 
-        var results = await Task.WhenAll(paperSourceTasks);
+        var results = await Task.WhenAll(paperSizeTasks);
 
-        var paperSources = new List<PaperSize>();
+        var paperSizes = new List<PaperSize>();
         foreach (var result in results)
         {
-            paperSources.AddRange(result);
+            paperSizes.AddRange(result);
         }
 
-        return paperSources;
+        return paperSizes;
     }
 
     public static List<PrinterResolution> GetPrinterResolutions(string printerName)
@@ -326,9 +324,9 @@ public class PrinterService
     {
         using var _databaseService = new DatabaseService();
 
-        var disablePrinters = _databaseService.GetAll<Printer>().Where(p => !p.Enabled).ToList();
+        var disabledPrinters = _databaseService.GetAll<Printer>().Where(p => !p.Enabled).ToList();
 
-        foreach (var printer in disablePrinters)
+        foreach (var printer in disabledPrinters)
         {
             try
             {
@@ -346,11 +344,11 @@ public class PrinterService
     /// </summary>
     public static bool PrintPdf(Stream pdfStream, PrintJobConfiguration printJobConfiguration, ILogger? logger = null)
     {
-        var printer = new PrinterService(logger);
+        var printerService = new PrinterService(logger);
 
         try
         {
-            printer._pdfPrintService.Print(pdfStream, printJobConfiguration.PrinterName, printJobConfiguration.PrintCopies,
+            printerService._pdfPrintService.Print(pdfStream, printJobConfiguration.PrinterName, printJobConfiguration.PrintCopies,
                                        printJobConfiguration.PrintColor, printJobConfiguration.PrintLandscape,
                                        printJobConfiguration.PrintDuplex, printJobConfiguration.PrintDuplexHorizontal,
                                        printJobConfiguration.Collated, printJobConfiguration.PaperSource,
@@ -371,13 +369,13 @@ public class PrinterService
 
     public static bool PrintPdf(Stream pdfStream, Printer printer, ILogger? logger = null)
     {
-        var _printer = new PrinterService(logger);
+        var printerService = new PrinterService(logger);
 
         try
         {
             // Default settings: 1 copy, color, portrait, simplex, collated, with tray, size,
             // custom dimensions and resolution left to the printer.
-            _printer._pdfPrintService.Print(pdfStream, printer.Name, 1, true, false, false, false, true, null, null, null, null, null);
+            printerService._pdfPrintService.Print(pdfStream, printer.Name, 1, true, false, false, false, true, null, null, null, null, null);
         }
         catch (Exception ex)
         {
@@ -429,13 +427,13 @@ public class PrinterService
     {
         var success = true;
 
-        var _printer = new PrinterService(logger);
+        var printerService = new PrinterService(logger);
 
         foreach (var printer in printers)
         {
             try
             {
-                _printer._pdfPrintService.Print(pdfStream, printer.Name, 1, true, false, false, false, true, null, null, null, null, null);
+                printerService._pdfPrintService.Print(pdfStream, printer.Name, 1, true, false, false, false, true, null, null, null, null, null);
             }
             catch (Exception ex)
             {
@@ -459,11 +457,11 @@ public class PrinterService
     public static bool PrintPdf(Stream pdfStream, string printerName, ILogger? logger = null)
     {
         // The logger is not passed here, so the print service runs without logging.
-        var printer = new PrinterService();
+        var printerService = new PrinterService();
 
         try
         {
-            printer._pdfPrintService.Print(pdfStream, printerName, 1, true, false, false, false, true, null, null, null, null, null);
+            printerService._pdfPrintService.Print(pdfStream, printerName, 1, true, false, false, false, true, null, null, null, null, null);
         }
         catch (Exception ex)
         {

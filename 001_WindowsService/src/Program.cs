@@ -78,7 +78,7 @@ if (args != null && args.Length == 1)
                 )
             .ExecuteAsync(); //uninstall
 
-            // Confgiuration data is stored in C:\ProgramData\Velvonix\CloudPrint
+            // Configuration data is stored in C:\ProgramData\Velvonix\CloudPrint
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.Combine("Velvonix", "CloudPrint"));
             Console.WriteLine(dir);
             if (Directory.Exists(dir))
@@ -88,7 +88,7 @@ if (args != null && args.Length == 1)
             }
 
             //Check if there are other configuration folders in C:\ProgramData\Velvonix\* and if not delete the base folder
-            dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.Combine("Velvonix"));
+            dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Velvonix");
             // Files and folders are checked, so the base folder is removed only when it is empty.
             if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
             {

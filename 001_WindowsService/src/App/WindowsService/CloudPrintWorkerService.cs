@@ -31,19 +31,19 @@ public sealed class CloudPrintWorkerService
         // Blocking on Result keeps the method synchronous; an exception from these calls escapes
         // to the caller.
         List<Printer> printers = PrinterService.GetPrintersAsync(enabledOnly: true, logger: logger).Result;
-        var cloudQueues = PrinterCloudQueueAssignmentService.GetPrinterCloudQueueAssignmentsAsync(true).Result;
+        var assignments = PrinterCloudQueueAssignmentService.GetPrinterCloudQueueAssignmentsAsync(true).Result;
 
-        var configuredCloudQueuesList = new List<PrinterCloudQueueAssignment>();
+        var configuredAssignmentsList = new List<PrinterCloudQueueAssignment>();
         var configuredCloudQueueIdsList = new List<Guid>();
 
-        foreach (var pcqa in cloudQueues)
+        foreach (var assignment in assignments)
         {
             bool printerEnabled = false;
             foreach (var printer in printers)
             {
                 // Only the first printer with a matching name decides enablement; a queue whose
                 // printer is absent counts as disabled.
-                if (printer.Name == pcqa.PrinterName)
+                if (printer.Name == assignment.PrinterName)
                 {
                     printerEnabled = printer.Enabled;
                     break;
@@ -52,17 +52,17 @@ public sealed class CloudPrintWorkerService
 
             if (printerEnabled)
             {
-                configuredCloudQueuesList.Add(pcqa);
+                configuredAssignmentsList.Add(assignment);
                 // A queue assigned to several enabled printers is requested once, yet every
                 // assignment is kept so a job prints to each printer.
-                if (!configuredCloudQueueIdsList.Contains(pcqa.CloudQueueId))
+                if (!configuredCloudQueueIdsList.Contains(assignment.CloudQueueId))
                 {
-                    configuredCloudQueueIdsList.Add(pcqa.CloudQueueId);
+                    configuredCloudQueueIdsList.Add(assignment.CloudQueueId);
                 }
             }
         }
 
-        if (configuredCloudQueuesList.Count > 0)
+        if (configuredAssignmentsList.Count > 0)
         {
             var jobs = CloudQueueService.GetNextJobs(configuredCloudQueueIdsList, null, messageVisiblityTimeout, logger);
             
@@ -75,7 +75,7 @@ public sealed class CloudPrintWorkerService
             foreach (var job in jobs)
             {
                 // Deferred query; it is re-evaluated by each Count and ToList below.
-                var printJobConfiguration = configuredCloudQueuesList.Where(a => a.CloudQueueId == job.CloudQueueId).Select(a => new PrintJobConfiguration(a));
+                var printJobConfiguration = configuredAssignmentsList.Where(a => a.CloudQueueId == job.CloudQueueId).Select(a => new PrintJobConfiguration(a));
                 try
                 {
                     if (printJobConfiguration is not null && printJobConfiguration.Count() > 0)
@@ -104,11 +104,11 @@ public sealed class CloudPrintWorkerService
                     {
                         // First throws if no printer matches, which cannot happen here since only
                         // assignments with a matched enabled printer were kept.
-                        var printers1 = configuredCloudQueuesList.Where(a => a.CloudQueueId == job.CloudQueueId).Select(a => printers.First(p => p.Name == a.PrinterName));
+                        var assignedPrinters = configuredAssignmentsList.Where(a => a.CloudQueueId == job.CloudQueueId).Select(a => printers.First(p => p.Name == a.PrinterName));
 
                         // A false result, unlike an exception, triggers no fallback and the job is
                         // not counted.
-                        if (PrinterService.PrintJob(job, printers1.ToList(), removeJobFromCloudQueueAfterPrint:true, logger))
+                        if (PrinterService.PrintJob(job, assignedPrinters.ToList(), removeJobFromCloudQueueAfterPrint:true, logger))
                         {
                             jobsProcessed++;
                             if (logger is not null)
@@ -116,7 +116,7 @@ public sealed class CloudPrintWorkerService
                                 logger.LogInformation($"Printed document {job.DocumentName} from queue {job.CloudQueueId} without printer configuration");
                             }
 
-                        };
+                        }
                     }
                     catch (Exception exc)
                     {

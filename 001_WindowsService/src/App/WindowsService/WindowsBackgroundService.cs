@@ -23,7 +23,7 @@ public sealed class WindowsBackgroundService : BackgroundService
         {
             //Track when was the last time we printed something for the service
             DateTime lastSuccessfullPrintJob = DateTime.MinValue;
-            int updatesProcessed = 0;
+            int jobsProcessed = 0;
 
             var delay = TimeSpan.FromSeconds(1);
 
@@ -31,9 +31,9 @@ public sealed class WindowsBackgroundService : BackgroundService
             {
                 // A 12 s visibility timeout is passed so fetched jobs stay hidden while this pass
                 // prints them.
-                updatesProcessed = _cloudPrintWorkerService.PrintDocumentsFromCloudQueues(TimeSpan.FromSeconds(12), _logger);
+                jobsProcessed = _cloudPrintWorkerService.PrintDocumentsFromCloudQueues(TimeSpan.FromSeconds(12), _logger);
 
-                if (updatesProcessed > 0)
+                if (jobsProcessed > 0)
                 {
                     // Only a pass that printed at least one job resets the recency clock; MinValue
                     // keeps a fresh service on the slowest interval.

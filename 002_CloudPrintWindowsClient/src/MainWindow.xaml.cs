@@ -6,7 +6,7 @@ namespace CloudPrint.WindowsClient;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// These page fields are only declared here; the constructor shown assigns none of them.
+    /// These page fields are not assigned: Navigation builds and holds the pages.
     /// </summary>
     private PrinterQueueAssignment printerQueueAssignmentPage;
     private Configuration configurationPage;

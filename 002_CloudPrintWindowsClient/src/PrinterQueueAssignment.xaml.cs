@@ -26,11 +26,11 @@ public partial class PrinterQueueAssignment
     /// background loads never overlap.
     /// </summary>
     private bool isLoading;
-    private List<CloudQueue>? _cloudQueues = default!;
-    private List<Printer>? _printers = default!;
-    private List<PaperSource>? _paperSources = default!;
-    private List<PaperSize>? _paperSizes = default!;
-    private List<PrinterResolution>? _printerResolutions = default!;
+    private List<CloudQueue>? _cloudQueues;
+    private List<Printer>? _printers;
+    private List<PaperSource>? _paperSources;
+    private List<PaperSize>? _paperSizes;
+    private List<PrinterResolution>? _printerResolutions;
     private Navigation navigationReference = default!;
     /// <summary>
     /// The constructor builds the grid from local data straight away, then starts the full
@@ -219,10 +219,10 @@ public partial class PrinterQueueAssignment
                 {
                     // The grid's DataContext is always a List of PrinterCloudQueueAssignmentView,
                     // as set by the load methods.
-                    List<PrinterCloudQueueAssignmentView> printerCloudQueueAssignmentView = (List<PrinterCloudQueueAssignmentView>)(PrinterCloudQueueAssignmentGrid.DataContext);
+                    List<PrinterCloudQueueAssignmentView> printerCloudQueueAssignmentViews = (List<PrinterCloudQueueAssignmentView>)PrinterCloudQueueAssignmentGrid.DataContext;
                     // Every row gets the same list instance, so later additions are seen by all
                     // rows.
-                    printerCloudQueueAssignmentView.ForEach(a => a.AvailableCloudQueues = _cloudQueues);
+                    printerCloudQueueAssignmentViews.ForEach(a => a.AvailableCloudQueues = _cloudQueues);
                 }
             }
 

@@ -454,10 +454,10 @@ public partial class Configuration : Page
                 }
 
                 if (result.DownloadUrl != null) {
-                    this.DownloadIUrl.NavigateUri = new Uri(result.DownloadUrl);
+                    this.DownloadUrl.NavigateUri = new Uri(result.DownloadUrl);
                     // The link text is added to existing inlines, so a second successful check on
                     // the same page would show the URL twice.
-                    this.DownloadIUrl.Inlines.Add(result.DownloadUrl);
+                    this.DownloadUrl.Inlines.Add(result.DownloadUrl);
                     this.UpdateDownload.Visibility = Visibility.Visible;
                 }
 
@@ -479,7 +479,7 @@ public partial class Configuration : Page
             System.Diagnostics.Process.Start(
                 new System.Diagnostics.ProcessStartInfo()
                 {
-                    FileName = this.DownloadIUrl.NavigateUri.ToString(),
+                    FileName = this.DownloadUrl.NavigateUri.ToString(),
                     UseShellExecute = true
                 }
             );

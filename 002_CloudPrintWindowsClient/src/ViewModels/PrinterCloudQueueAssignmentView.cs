@@ -167,12 +167,11 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
     {
         get
         {
-            PaperSize ps = SelectedPaperSize;
-            if (ps == null)
+            if (SelectedPaperSize == null)
             {
                 return false;
             }
-            return ps.PaperSizeKind == PaperSizeKind.Custom;
+            return SelectedPaperSize.PaperSizeKind == PaperSizeKind.Custom;
         }
     }
 
@@ -180,10 +179,10 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
 
     public int? PaperSizeWidthMillimeters
     {
-        get => _paperSizeWidthMilimeters;
+        get => _paperSizeWidthMillimeters;
         set
         {
-            _paperSizeWidthMilimeters = value;
+            _paperSizeWidthMillimeters = value;
             OnPropertyChanged("PaperSizeWidthMillimeters");
             OnPropertyChanged("PaperSizeWidthMillimetersChanged");
             OnPropertyChanged("SelectedPrinter");
@@ -191,16 +190,16 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
         }
     }
 
-    private int? _paperSizeWidthMilimeters { get; set; }
+    private int? _paperSizeWidthMillimeters { get; set; }
 
     private int? InitialPaperSizeWidthMillimeters { get; set; }
 
     public int? PaperSizeHeightMillimeters
     {
-        get => _paperSizeHeightMilimeters;
+        get => _paperSizeHeightMillimeters;
         set
         {
-            _paperSizeHeightMilimeters = value;
+            _paperSizeHeightMillimeters = value;
             OnPropertyChanged("PaperSizeHeightMillimeters");
             OnPropertyChanged("PaperSizeHeightMillimetersChanged");
             OnPropertyChanged("SelectedPrinter");
@@ -208,7 +207,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
         }
     }
 
-    private int? _paperSizeHeightMilimeters { get; set; }
+    private int? _paperSizeHeightMillimeters { get; set; }
 
     private int? InitialPaperSizeHeightMillimeters { get; set; }
 
@@ -380,7 +379,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
     /// Uses reference inequality on the printer, so a different Printer instance with the same name
     /// still counts as changed.
     /// </summary>
-    public bool SelectedPrinterChanged => InitialSelectedPrinter != SelectedPrinter || SelectedPaperSourceChanged || SelectedPaperSizeChanged || PaperSizeWidthMilimetersChanged || PaperSizeHeightMilimetersChanged || SelectedPrinterResolutionChanged || SelectedPrintCopiesChanged || SelectedPrintDuplexChanged || SelectedPrintDuplexHorizontalChanged || SelectedPrintLandscapeChanged || SelectedCollatedChanged || SelectedPrintColorChanged;
+    public bool SelectedPrinterChanged => InitialSelectedPrinter != SelectedPrinter || SelectedPaperSourceChanged || SelectedPaperSizeChanged || PaperSizeWidthMillimetersChanged || PaperSizeHeightMillimetersChanged || SelectedPrinterResolutionChanged || SelectedPrintCopiesChanged || SelectedPrintDuplexChanged || SelectedPrintDuplexHorizontalChanged || SelectedPrintLandscapeChanged || SelectedCollatedChanged || SelectedPrintColorChanged;
 
     public bool SelectedCloudQueueChanged => InitialSelectedCloudQueue != SelectedCloudQueue;
 
@@ -393,7 +392,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
     /// Width and height edits only count as unsaved changes for a custom size; for standard sizes
     /// they follow the size choice.
     /// </summary>
-    public bool PaperSizeWidthMilimetersChanged
+    public bool PaperSizeWidthMillimetersChanged
     {
         get
         {
@@ -405,7 +404,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
         }
     }
 
-    public bool PaperSizeHeightMilimetersChanged
+    public bool PaperSizeHeightMillimetersChanged
     {
         get
         {
@@ -436,14 +435,14 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
     /// throw.
     /// </summary>
     public PrinterCloudQueueAssignmentView(
-        PrinterCloudQueueAssignment assignments,
+        PrinterCloudQueueAssignment assignment,
         List<CloudQueue>? availableQueues,
         List<Printer>? availablePrinters,
         List<PaperSource>? allPaperSources,
         List<PaperSize>? allPaperSizes,
         List<PrinterResolution>? allPrinterResolutions)
     {
-        Id = assignments.Id;
+        Id = assignment.Id;
 
         availableQueues ??= [];
         availablePrinters ??= [];
@@ -456,17 +455,17 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
 
         // A printer or queue missing from the available lists gets a placeholder built from the
         // saved values, which the Inactive flags then report.
-        Printer currentPrinter = AvailablePrinters.FirstOrDefault(p => p.Name == assignments.PrinterName)
+        Printer currentPrinter = AvailablePrinters.FirstOrDefault(p => p.Name == assignment.PrinterName)
             ?? new Printer()
             {
-                Name = assignments.PrinterName
+                Name = assignment.PrinterName
             };
 
-        CloudQueue currentCloudQueue = AvailableCloudQueues.FirstOrDefault(q => q.Id == assignments.CloudQueueId)
+        CloudQueue currentCloudQueue = AvailableCloudQueues.FirstOrDefault(q => q.Id == assignment.CloudQueueId)
             ?? new CloudQueue()
             {
-                Id = assignments.CloudQueueId,
-                DisplayName = assignments.CloudQueueName
+                Id = assignment.CloudQueueId,
+                DisplayName = assignment.CloudQueueName
             };
 
         if (currentPrinter != null && currentPrinter.Name != "")
@@ -484,23 +483,23 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
 
         // Falls back to the printer's default source when the saved one is gone; stays null if
         // neither exists.
-        PaperSource? cps = AvailablePaperSources.FirstOrDefault(s => s.SourceName == assignments.PaperSourceName);
-        if (cps == null)
+        PaperSource? currentPaperSource = AvailablePaperSources.FirstOrDefault(s => s.SourceName == assignment.PaperSourceName);
+        if (currentPaperSource == null)
         {
-            cps = AvailablePaperSources.FirstOrDefault(s => s.Default);
+            currentPaperSource = AvailablePaperSources.FirstOrDefault(s => s.Default);
         }
 
-        PaperSize? cpz = AvailablePaperSizes.FirstOrDefault(p => p.PaperSizeKind == assignments.PaperSizeKind);
-        if (cpz == null)
+        PaperSize? currentPaperSize = AvailablePaperSizes.FirstOrDefault(p => p.PaperSizeKind == assignment.PaperSizeKind);
+        if (currentPaperSize == null)
         {
-            cpz = AvailablePaperSizes.FirstOrDefault(p => p.Default);
+            currentPaperSize = AvailablePaperSizes.FirstOrDefault(p => p.Default);
         }
 
-        PrinterResolution? cpr = AvailablePrinterResolutions.FirstOrDefault(r => r.PrinterResolutionKind == assignments.PrinterResolutionKind);
-        if (cpr == null)
+        PrinterResolution? currentPrinterResolution = AvailablePrinterResolutions.FirstOrDefault(r => r.PrinterResolutionKind == assignment.PrinterResolutionKind);
+        if (currentPrinterResolution == null)
         {
             // Resolution falls back to the High kind rather than a default flag.
-            cpr = AvailablePrinterResolutions.FirstOrDefault(r => r.PrinterResolutionKind == PrinterResolutionKind.High);
+            currentPrinterResolution = AvailablePrinterResolutions.FirstOrDefault(r => r.PrinterResolutionKind == PrinterResolutionKind.High);
         }
 
         // Initial values are set before Selected ones, so SelectedPrinterChanged is false during
@@ -511,47 +510,47 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
         InitialSelectedCloudQueue = currentCloudQueue;
         SelectedCloudQueue = currentCloudQueue;
 
-        InitialEnabled = assignments.Enabled;
-        Enabled = assignments.Enabled;
+        InitialEnabled = assignment.Enabled;
+        Enabled = assignment.Enabled;
 
-        InitialSelectedPaperSource = cps;
-        SelectedPaperSource = cps;
+        InitialSelectedPaperSource = currentPaperSource;
+        SelectedPaperSource = currentPaperSource;
 
-        InitialSelectedPaperSize = cpz;
+        InitialSelectedPaperSize = currentPaperSize;
         // Setting a non-custom size overwrites the width and height, which the next lines then
         // replace with the saved custom values.
-        SelectedPaperSize = cpz;
+        SelectedPaperSize = currentPaperSize;
 
-        InitialPaperSizeWidthMillimeters = assignments.CustomPaperSizeWidthMillimeters;
-        PaperSizeWidthMillimeters = assignments.CustomPaperSizeWidthMillimeters;
+        InitialPaperSizeWidthMillimeters = assignment.CustomPaperSizeWidthMillimeters;
+        PaperSizeWidthMillimeters = assignment.CustomPaperSizeWidthMillimeters;
 
-        InitialPaperSizeHeightMillimeters = assignments.CustomPaperSizeHeightMillimeters;
-        PaperSizeHeightMillimeters = assignments.CustomPaperSizeHeightMillimeters;
+        InitialPaperSizeHeightMillimeters = assignment.CustomPaperSizeHeightMillimeters;
+        PaperSizeHeightMillimeters = assignment.CustomPaperSizeHeightMillimeters;
 
-        InitialSelectedPrinterResolution = cpr;
-        SelectedPrinterResolution = cpr;
+        InitialSelectedPrinterResolution = currentPrinterResolution;
+        SelectedPrinterResolution = currentPrinterResolution;
 
         // Here the current value is set before the initial one; order does not matter because
         // these setters read nothing.
-        PrintCopies = assignments.PrintCopies;
-        InitialPrintCopies = assignments.PrintCopies;
+        PrintCopies = assignment.PrintCopies;
+        InitialPrintCopies = assignment.PrintCopies;
 
-        PrintDuplex = assignments.PrintDuplex;
-        InitialPrintDuplex = assignments.PrintDuplex;
+        PrintDuplex = assignment.PrintDuplex;
+        InitialPrintDuplex = assignment.PrintDuplex;
 
-        PrintDuplexHorizontal = assignments.PrintDuplexHorizontal;
-        InitialPrintDuplexHorizontal = assignments.PrintDuplexHorizontal;
+        PrintDuplexHorizontal = assignment.PrintDuplexHorizontal;
+        InitialPrintDuplexHorizontal = assignment.PrintDuplexHorizontal;
 
-        PrintLandscape = assignments.PrintLandscape;
-        InitialPrintLandscape = assignments.PrintLandscape;
+        PrintLandscape = assignment.PrintLandscape;
+        InitialPrintLandscape = assignment.PrintLandscape;
 
-        Collated = assignments.Collated;
-        InitialCollated = assignments.Collated;
+        Collated = assignment.Collated;
+        InitialCollated = assignment.Collated;
 
-        PrintColor = assignments.PrintColor;
-        InitialPrintColor = assignments.PrintColor;
+        PrintColor = assignment.PrintColor;
+        InitialPrintColor = assignment.PrintColor;
 
-        Created = assignments.Created;
+        Created = assignment.Created;
     }
 
 
@@ -604,7 +603,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
             AvailablePrinterResolutions = [];
         }
 
-        // Wait to finish previously sarted async logic
+        // Wait to finish previously started async logic
         Task.WaitAll(cloudQueuesTask, printersTask);
 
         AvailableCloudQueues = cloudQueuesTask.Result;
@@ -629,8 +628,7 @@ internal class PrinterCloudQueueAssignmentView : Printer, INotifyPropertyChanged
     // PropertyChanged function for UI
     private void OnPropertyChanged(string propertyName)
     {
-        PropertyChangedEventHandler? handler = PropertyChanged;
-        handler?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
